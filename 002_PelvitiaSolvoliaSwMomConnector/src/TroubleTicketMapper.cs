@@ -1,0 +1,192 @@
+using System;
+using System.Data;
+using System.Resources;
+using Microsoft.EnterpriseManagement.Mom.Connector;
+
+namespace Pelvitia.Solvolia.SwMomConnector
+{
+	/// <summary>
+	/// Copies MOM alert fields into trouble-ticket DataRows. Every null text field is stored as an
+	/// empty string.
+	/// </summary>
+	public class TroubleTicketMapper
+	{
+		private const int MinTicketID = 1;
+		private const int MaxTicketID = 9999;
+        private ResourceManager resources;
+		public  TroubleTicketMapper()
+		{
+            resources = new ResourceManager("Pelvitia.Solvolia.SwMomConnector.Messages", this.GetType().Assembly);
+		}
+
+		public void MakeNewTicketFromAlert(Alert mcfAlert, DataRow newTicketRow) 
+		{	
+			System.Guid myGuid;
+
+            // Each call makes a fresh Guid, so mapping the same alert twice gives two tickets with
+            // different IDs. SourceAlert is what ties a ticket back to its alert.
+            myGuid = MakeTicketID();
+
+            newTicketRow["ID"] = myGuid;
+			// Set the source alert to the MOM Alert InstanceId so our response
+			// can get this alert.
+            newTicketRow["SourceAlert"] = mcfAlert.AlertId;
+
+			if (mcfAlert.Name == null)
+			{
+				newTicketRow["Name"] = "";
+			} 
+			else 
+			{
+                newTicketRow["Name"] = mcfAlert.Name;
+			}
+
+			if (mcfAlert.Description == null)
+			{
+				newTicketRow["Description"] = "";
+			} 
+			else 
+			{
+                newTicketRow["Description"] = mcfAlert.Description;
+			}
+
+		    // MOM alerts may include a computer... our trouble ticket system has place for it.
+			if (mcfAlert.ComputerDomain == null)
+			{
+                newTicketRow["Computer"] = "";
+			} 
+			else 
+			{
+				// Combine the two together for simplicity.
+				if (mcfAlert.ComputerName == null)
+				{
+					newTicketRow["Computer"] = "";
+				}
+				else
+				{
+                    // Computer is filled only when both domain and name are present. For example,
+                    // CORP and WEB01 give "CORP\WEB01". If either is null, Computer is empty.
+                    newTicketRow["Computer"] = mcfAlert.ComputerDomain+"\\"+mcfAlert.ComputerName;
+				}
+			}
+			
+			if (mcfAlert.OwnerName == null)
+			{
+                newTicketRow["AssignedTo"] = "";
+			} 
+			else 
+			{
+                newTicketRow["AssignedTo"] = mcfAlert.OwnerName;
+			}
+
+            // Opened is stored as local-time text formatted by the current culture, not as a
+            // DateTime, so its format varies with machine settings.
+            newTicketRow["Opened"] = DateTime.Now.ToLongDateString()+" "+DateTime.Now.ToLongTimeString();
+
+			string newStatus   = "";
+			newStatus = GetStatusNameFromID(mcfAlert.ResolutionState);
+            newTicketRow["Status"] = newStatus;
+
+			// Leave the closed date blank.
+            newTicketRow["Closed"] = "";
+		}
+
+		/// <summary>
+		/// Updates an existing row. ID, SourceAlert, Computer, Opened and Closed are left as they
+		/// were.
+		/// </summary>
+		public void MakeTicketFromAlert(Alert mcfAlert, DataRow ticketRow) 
+		{	
+			// Update the current ticket to match the MOM Response Alert.
+
+			if (mcfAlert.Name == null)
+			{
+				ticketRow["Name"] = "";
+			} 
+			else 
+			{
+                ticketRow["Name"] = mcfAlert.Name;
+			}
+
+			if (mcfAlert.Description == null)
+			{
+				ticketRow["Description"] = "";
+			} 
+			else 
+			{
+                ticketRow["Description"] = mcfAlert.Description;
+			}
+			
+            if (mcfAlert.OwnerName == null)
+			{
+                ticketRow["AssignedTo"] = "";
+			} 
+			else 
+			{
+                ticketRow["AssignedTo"] = mcfAlert.OwnerName;
+			}
+
+			string newStatus   = "";
+			newStatus = GetStatusNameFromID(mcfAlert.ResolutionState);
+            ticketRow["Status"] = newStatus;
+		}
+
+		/// <summary>
+		/// Any ID not listed, such as a custom state, falls back to "New", the same result as 0.
+		/// </summary>
+		static string GetStatusNameFromID(byte stateId)
+		{
+			// Map the state ID to our status name
+			string status = "New";			
+			switch (stateId)
+			{
+				case ((byte)0):
+					{
+						// New
+						status = "New";
+						break;
+					}
+				case ((byte)85):
+					{
+						// Acknowledged
+						status = "Acknowledged";
+						break;
+					}
+				case ((byte)170):
+					{
+						status = "Level 1: Assigned to a help desk or local support";
+						break;
+					}
+				case ((byte)180):
+					{
+						status = "Level 2: Assigned to a subject matter expert";
+						break;
+					}
+				case ((byte)190):
+					{
+						status = "Level 3: Requires scheduled maintenance";
+						break;
+					}
+				case ((byte)200):
+					{
+						status = "Level 4: Assigned to an external group or vendor";
+						break;
+					}
+				case ((byte)255):
+					{
+						status = "Resolved";
+						break;
+					}
+			}
+			return status;
+		}
+
+		private System.Guid MakeTicketID()
+		{
+			// If the response doesn't have an ID in it yet
+            // we need to create one...
+			return System.Guid.NewGuid();
+		}
+
+	}
+}
