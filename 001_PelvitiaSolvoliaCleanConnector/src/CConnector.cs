@@ -126,6 +126,23 @@ namespace Pelvitia.Solvolia.CleanConnector
 			hkLm.Close();
 		}
 
+		/// <summary>
+		/// MOMからコネクタの登録を削除する
+		/// </summary>
+		public void RemoveRegistration()
+		{
+			// A failure of Cleanup throws to the caller, and nothing is saved.
+			if (isRegistered)
+			{
+				id = new Guid(registrationID);
+				mcfSvc.Cleanup(id);
+			}
+			isRegistered = false;
+			isInitialized = false;
+			isCleaned = true;
+			Save();
+		}
+
 		public bool Cleaned
 		{
 			get

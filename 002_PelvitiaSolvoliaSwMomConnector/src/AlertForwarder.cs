@@ -30,6 +30,29 @@ namespace Pelvitia.Solvolia.SwMomConnector
     private ConnectorSettings settings;
 
     /// <summary>
+    /// AlertForwarder クラスの新規インスタンスを初期化する。
+    /// </summary>
+    public AlertForwarder( FrameworkBase connectorServiceToUse, ConnectorSettings settingsToUse )
+    {
+      resources = new ResourceManager( "Pelvitia.Solvolia.SwMomConnector.Messages", typeof(AlertForwarder).Assembly );
+      connectorService = connectorServiceToUse;
+      settings = settingsToUse;
+      registrationID = new Guid( settings.McfRegistrationID );
+
+      // 言語コード取得: only the English country name "Japan" selects Japanese.
+      lang = LANG_ENG;
+      int size = GetLocaleInfo( LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, null, 0 );
+      if ( size > 0 )
+      {
+        string country = new string( ' ', size );
+        if ( GetLocaleInfo( LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, country, size ) > 0 && country.CompareTo( "Japan" ) == 0 )
+        {
+          lang = LANG_JPN;
+        }
+      }
+    }
+
+    /// <summary>
     /// Alert オブジェクトの配列を受け取り、新規チケットとしてデータセットに格納する。
     /// チケットデータは各チケットをデータセットに追加した後にデータファイルに保存されます。
     /// </summary>
@@ -203,15 +226,14 @@ namespace Pelvitia.Solvolia.SwMomConnector
         Trace.WriteLine( "  AckId: " + alerts[i].AckId.ToString() );
         if ( alerts[i].ComputerIdSpecified.Equals(true) )
           Trace.WriteLine( "ComputerId: " + alerts[i].ComputerId.ToString() );
-        // These fields are written without a null check, unlike OwnerName and ResolvedBy. An alert
-        // with a null value here throws before AckData is called, so the whole batch stays
-        // unacknowledged.
-        Trace.WriteLine( "ComuputerDomain: " + alerts[i].ComputerDomain.ToString() );
-        Trace.WriteLine( "ComputerName: " + alerts[i].ComputerName.ToString() );
-        Trace.WriteLine( "Description: " + alerts[i].Description.ToString() );
+        // Text fields are concatenated as they are, so a null one is written as empty and the
+        // batch still reaches AckData.
+        Trace.WriteLine( "ComuputerDomain: " + alerts[i].ComputerDomain );
+        Trace.WriteLine( "ComputerName: " + alerts[i].ComputerName );
+        Trace.WriteLine( "Description: " + alerts[i].Description );
         Trace.WriteLine( "LastTimeStateModified: " + alerts[i].LastTimeStateModified.ToString() );
-        Trace.WriteLine( "ModifiedBy: " + alerts[i].ModifiedBy.ToString() );
-        Trace.WriteLine( "Name: " + alerts[i].Name.ToString() );
+        Trace.WriteLine( "ModifiedBy: " + alerts[i].ModifiedBy );
+        Trace.WriteLine( "Name: " + alerts[i].Name );
         if ( alerts[i].OwnerName != null )
           Trace.WriteLine( "OwnerName: " + alerts[i].OwnerName.ToString() );
         if ( alerts[i].RelatedIdSpecified.Equals(true) )
@@ -223,11 +245,11 @@ namespace Pelvitia.Solvolia.SwMomConnector
           Trace.WriteLine( "ResolvedBy: " + alerts[i].ResolvedBy.ToString() );
         Trace.WriteLine( "RuleId: " + alerts[i].RuleId.ToString() );
         Trace.WriteLine( "Severity: " + alerts[i].Severity.ToString() );
-        Trace.WriteLine( "Source: " + alerts[i].Source.ToString() );
+        Trace.WriteLine( "Source: " + alerts[i].Source );
         Trace.WriteLine( "TimeAdded: " + alerts[i].TimeAdded.ToString() );
         Trace.WriteLine( "TimeLastModified: " + alerts[i].TimeLastModified.ToString() );
         Trace.WriteLine( "TimeRaised: " + alerts[i].TimeRaised.ToString() );
-        Trace.WriteLine( "URL: " + alerts[i].URL.ToString() );
+        Trace.WriteLine( "URL: " + alerts[i].URL );
 
         ackIds[i] = alerts[i].AckId;
       }
@@ -336,9 +358,9 @@ namespace Pelvitia.Solvolia.SwMomConnector
       // OPA重複防止のためＡｌｅｒｔＩＤの前に９９〜を付ける
       opapost.OpaDomkey = "99" + sendAlert.AlertId;
 
-      // Description is read without a null check. An empty description drops its segment from the
-      // message text; the other parts are kept.
-      if ( sendAlert.Description.Length == 0 ){
+      // An empty or null description drops its segment from the message text; the other parts
+      // are kept.
+      if ( String.IsNullOrEmpty( sendAlert.Description ) ){
         opapost.OpaMsgtext = "\"AP:Solvolia MOM Connector: " + sSeverity + ": " + ToArgumentText( sendAlert.Source ) + ": " + ToArgumentText( sendAlert.URL ) + "\"";
       } else {
         opapost.OpaMsgtext = "\"AP:Solvolia MOM Connector: " + sSeverity + ": " + ToArgumentText( sendAlert.Source ) + ": " + ToArgumentText( sendAlert.Description ) + ": " + ToArgumentText( sendAlert.URL ) + "\"";

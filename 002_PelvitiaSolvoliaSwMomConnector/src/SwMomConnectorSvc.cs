@@ -73,6 +73,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			// SwMomConnectorSvc
 			// 
 			this.ServiceName = "SwMomConnectorSvc";
+			this.CanPauseAndContinue = true;
 		}
 
 		/// <summary> 

@@ -132,6 +132,34 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		}
 
 		/// <summary>
+		/// Makes the update that returns a changed ticket to its MOM alert: the ticket's owner and
+		/// its status turned back into the resolution-state ID.
+		/// </summary>
+		public AlertUpdate MakeAlertUpdateFromTicket(DataRow ticketRow)
+		{
+			AlertUpdate alertUpdate = new AlertUpdate();
+			alertUpdate.AlertId = new Guid(ticketRow["SourceAlert"].ToString());
+			alertUpdate.OwnerName = ticketRow["AssignedTo"].ToString();
+			alertUpdate.ResolutionState = GetStatusIDFromName(ticketRow["Status"].ToString());
+			return alertUpdate;
+		}
+
+		/// <summary>
+		/// The inverse of GetStatusNameFromID; a name it does not give, like "New", maps to 0.
+		/// </summary>
+		static byte GetStatusIDFromName(string status)
+		{
+			foreach (byte stateId in new byte[] { 85, 170, 180, 190, 200, 255 })
+			{
+				if (GetStatusNameFromID(stateId) == status)
+				{
+					return stateId;
+				}
+			}
+			return 0;
+		}
+
+		/// <summary>
 		/// Any ID not listed, such as a custom state, falls back to "New", the same result as 0.
 		/// </summary>
 		static string GetStatusNameFromID(byte stateId)
