@@ -43,6 +43,7 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 		public Guid AlertId;
 		public Guid AckId;
 		public Guid ComputerId;
+		[XmlIgnore]
 		public bool ComputerIdSpecified;
 		public string ComputerDomain;
 		public string ComputerName;
@@ -57,8 +58,10 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 		public string ResolvedBy;
 		public Guid RuleId;
 		public Guid RelatedId;
+		[XmlIgnore]
 		public bool RelatedIdSpecified;
 		public int RepeatCount;
+		[XmlIgnore]
 		public bool RepeatCountSpecified;
 		public DateTime TimeRaised;
 		public DateTime TimeAdded;
