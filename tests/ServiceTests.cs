@@ -16,6 +16,8 @@ namespace Solvolia.Tests
 
 		public void Dispose()
 		{
+			// A service that a failed test left running is ended with it.
+			Run("pkill", "-f " + site.Dir).WaitForExit();
 			site.Dispose();
 		}
 
