@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using System.Xml.Serialization;
 using Microsoft.EnterpriseManagement.Mom.Connector;
 using Microsoft.Win32;
 using Pelvitia.Solvolia.SwMomConnector;
@@ -21,7 +20,6 @@ namespace Solvolia.Tests
 		public const string KeyPath = @"SOFTWARE\Microsoft\ProductConnector\Solvolia Centric Manager";
 		public static readonly string Bin = Path.GetDirectoryName(typeof(Site).Assembly.Location);
 		public static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
-		private static readonly XmlSerializer serializer = new XmlSerializer(typeof(MomStore));
 
 		public readonly string Dir;
 		public readonly string MomFile;
@@ -90,18 +88,12 @@ namespace Solvolia.Tests
 
 		public MomStore ReadMom()
 		{
-			using (StreamReader reader = new StreamReader(MomFile))
-			{
-				return (MomStore)serializer.Deserialize(reader);
-			}
+			return MomStore.Read(MomFile);
 		}
 
 		public void WriteMom(MomStore mom)
 		{
-			using (StreamWriter writer = new StreamWriter(MomFile))
-			{
-				serializer.Serialize(writer, mom);
-			}
+			mom.Write(MomFile);
 		}
 
 		public MomAlert Raise(string waiting, string computerDomain, string computerName, string description)

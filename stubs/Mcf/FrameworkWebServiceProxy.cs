@@ -120,6 +120,24 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 		public List<RegisteredConnector> Connectors = new List<RegisteredConnector>();
 		[XmlElement("Alert")]
 		public List<MomAlert> Alerts = new List<MomAlert>();
+
+		private static readonly XmlSerializer serializer = new XmlSerializer(typeof(MomStore));
+
+		public static MomStore Read(string path)
+		{
+			using (StreamReader reader = new StreamReader(path))
+			{
+				return (MomStore)serializer.Deserialize(reader);
+			}
+		}
+
+		public void Write(string path)
+		{
+			using (StreamWriter writer = new StreamWriter(path))
+			{
+				serializer.Serialize(writer, this);
+			}
+		}
 	}
 
 	public abstract class FrameworkBase
@@ -132,7 +150,6 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 
 	public class FrameworkWebServiceProxy : FrameworkBase
 	{
-		private static readonly XmlSerializer serializer = new XmlSerializer(typeof(MomStore));
 		private string url;
 
 		public FrameworkWebServiceProxy(string url)
@@ -281,18 +298,12 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 
 		private MomStore Read()
 		{
-			using (StreamReader reader = new StreamReader(url))
-			{
-				return (MomStore)serializer.Deserialize(reader);
-			}
+			return MomStore.Read(url);
 		}
 
 		private void Write(MomStore mom)
 		{
-			using (StreamWriter writer = new StreamWriter(url))
-			{
-				serializer.Serialize(writer, mom);
-			}
+			mom.Write(url);
 		}
 	}
 }
