@@ -145,7 +145,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		}
 
 		/// <summary>
-		/// The inverse of GetStatusNameFromID; a name it does not give, like "New", maps to 0.
+		/// The inverse of GetStatusNameFromID: "New", and any name it does not give, maps to 0.
 		/// </summary>
 		static byte GetStatusIDFromName(string status)
 		{
