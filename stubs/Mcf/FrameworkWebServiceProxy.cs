@@ -2,8 +2,10 @@
 // proxy), which can't be had here. It keeps MOM's side in one XML file at the path that the
 // framework URL (the McfUrl setting) names: the framework version, MOM's resolution states,
 // the registered connectors and MOM's alerts. The file is read at each call and written back
-// after each change. An alert with Waiting="New" or Waiting="Updated" waits for the connector;
-// a person raises or changes an alert by editing the file.
+// after each change. Like the server, it takes the calls of a program's threads one at a time,
+// and it replaces the file whole, so that no one finds it half written. An alert with
+// Waiting="New" or Waiting="Updated" waits for the connector; a person raises or changes an
+// alert by editing the file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -131,12 +133,17 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 			}
 		}
 
+		/// <summary>
+		/// Writes a new file beside the old one, then puts it in the old one's place.
+		/// </summary>
 		public void Write(string path)
 		{
-			using (StreamWriter writer = new StreamWriter(path))
+			string written = path + ".new";
+			using (StreamWriter writer = new StreamWriter(written))
 			{
 				serializer.Serialize(writer, this);
 			}
+			File.Replace(written, path, null);
 		}
 	}
 
@@ -150,6 +157,7 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 
 	public class FrameworkWebServiceProxy : FrameworkBase
 	{
+		private static readonly object calls = new object();
 		private string url;
 
 		public FrameworkWebServiceProxy(string url)
@@ -159,66 +167,87 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 
 		public override Guid Setup(ForwardeeInfo info, byte resolutionState)
 		{
-			MomStore mom = Read();
-			RegisteredConnector connector = new RegisteredConnector();
-			connector.Id = Guid.NewGuid();
-			connector.Name = info.ForwardeeName;
-			connector.ResolutionState = resolutionState;
-			mom.Connectors.Add(connector);
-			Write(mom);
-			return connector.Id;
+			lock (calls)
+			{
+				MomStore mom = Read();
+				RegisteredConnector connector = new RegisteredConnector();
+				connector.Id = Guid.NewGuid();
+				connector.Name = info.ForwardeeName;
+				connector.ResolutionState = resolutionState;
+				mom.Connectors.Add(connector);
+				Write(mom);
+				return connector.Id;
+			}
 		}
 
 		public override void Cleanup(Guid id)
 		{
-			MomStore mom = Read();
-			mom.Connectors.Remove(Find(mom, id));
-			Write(mom);
+			lock (calls)
+			{
+				MomStore mom = Read();
+				mom.Connectors.Remove(Find(mom, id));
+				Write(mom);
+			}
 		}
 
 		public override GlobalConfig GetGlobalConfig()
 		{
-			return Read();
+			lock (calls)
+			{
+				return Read();
+			}
 		}
 
 		public override void AckData(Guid id, Guid[] ackIds)
 		{
-			MomStore mom = Read();
-			Find(mom, id);
-			foreach (MomAlert alert in mom.Alerts)
+			lock (calls)
 			{
-				if (Array.IndexOf(ackIds, alert.AckId) >= 0)
+				MomStore mom = Read();
+				Find(mom, id);
+				foreach (MomAlert alert in mom.Alerts)
 				{
-					alert.Waiting = null;
+					if (Array.IndexOf(ackIds, alert.AckId) >= 0)
+					{
+						alert.Waiting = null;
+					}
 				}
+				Write(mom);
 			}
-			Write(mom);
 		}
 
 		public void Initialize(Guid id, DataChanges changes)
 		{
-			MomStore mom = Read();
-			RegisteredConnector connector = Find(mom, id);
-			if (connector.Initialized)
+			lock (calls)
 			{
-				throw Fault("Connector is already initialized: " + id);
+				MomStore mom = Read();
+				RegisteredConnector connector = Find(mom, id);
+				if (connector.Initialized)
+				{
+					throw Fault("Connector is already initialized: " + id);
+				}
+				connector.Initialized = true;
+				Write(mom);
 			}
-			connector.Initialized = true;
-			Write(mom);
 		}
 
 		public void Uninitialize(Guid id)
 		{
-			MomStore mom = Read();
-			Find(mom, id).Initialized = false;
-			Write(mom);
+			lock (calls)
+			{
+				MomStore mom = Read();
+				Find(mom, id).Initialized = false;
+				Write(mom);
+			}
 		}
 
 		public void SetBookmark(Guid id, DataChanges changes, DateTime bookmark)
 		{
-			MomStore mom = Read();
-			Find(mom, id).Bookmark = bookmark;
-			Write(mom);
+			lock (calls)
+			{
+				MomStore mom = Read();
+				Find(mom, id).Bookmark = bookmark;
+				Write(mom);
+			}
 		}
 
 		/// <summary>
@@ -227,16 +256,19 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 		/// </summary>
 		public Data GetData(Guid id, DataChanges changes, int count)
 		{
-			MomStore mom = Read();
-			if (!Find(mom, id).Initialized)
+			lock (calls)
 			{
-				throw Fault("Connector is not initialized: " + id);
+				MomStore mom = Read();
+				if (!Find(mom, id).Initialized)
+				{
+					throw Fault("Connector is not initialized: " + id);
+				}
+				Data data = new Data();
+				data.NewAlerts = TakeWaiting(mom, "New", count);
+				data.UpdatedAlerts = TakeWaiting(mom, "Updated", count);
+				Write(mom);
+				return data;
 			}
-			Data data = new Data();
-			data.NewAlerts = TakeWaiting(mom, "New", count);
-			data.UpdatedAlerts = TakeWaiting(mom, "Updated", count);
-			Write(mom);
-			return data;
 		}
 
 		/// <summary>
@@ -244,25 +276,28 @@ namespace Microsoft.EnterpriseManagement.Mom.Connector
 		/// </summary>
 		public UpdateAlertsResults UpdateAlerts(Guid id, AlertUpdate[] updates)
 		{
-			MomStore mom = Read();
-			Find(mom, id);
-			List<Guid> updated = new List<Guid>();
-			foreach (AlertUpdate update in updates)
+			lock (calls)
 			{
-				foreach (MomAlert alert in mom.Alerts)
+				MomStore mom = Read();
+				Find(mom, id);
+				List<Guid> updated = new List<Guid>();
+				foreach (AlertUpdate update in updates)
 				{
-					if (alert.AlertId == update.AlertId)
+					foreach (MomAlert alert in mom.Alerts)
 					{
-						alert.OwnerName = update.OwnerName;
-						alert.ResolutionState = update.ResolutionState;
-						updated.Add(alert.AlertId);
+						if (alert.AlertId == update.AlertId)
+						{
+							alert.OwnerName = update.OwnerName;
+							alert.ResolutionState = update.ResolutionState;
+							updated.Add(alert.AlertId);
+						}
 					}
 				}
+				Write(mom);
+				UpdateAlertsResults results = new UpdateAlertsResults();
+				results.UpdatedAlerts = updated.ToArray();
+				return results;
 			}
-			Write(mom);
-			UpdateAlertsResults results = new UpdateAlertsResults();
-			results.UpdatedAlerts = updated.ToArray();
-			return results;
 		}
 
 		private static Alert[] TakeWaiting(MomStore mom, string waiting, int count)
