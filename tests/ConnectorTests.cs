@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Threading;
 using System.Web.Services.Protocols;
 using Microsoft.EnterpriseManagement.Mom.Connector;
 using Pelvitia.Solvolia.SwMomConnector;
@@ -61,14 +62,22 @@ namespace Solvolia.Tests
 		{
 			Connector connector = Initialized();
 			site.Raise("New", "CORP", "WEB01", "C: is full");
+			site.Raise("New", "CORP", "WEB02", "D: is full");
 			Site.Poll(connector);
 			DataTable tickets = Tickets();
 			tickets.Rows[0]["AssignedTo"] = "alice";
 			tickets.Rows[0]["Status"] = "Level 2: Assigned to a subject matter expert";
 			tickets.DataSet.WriteXml("TicketData.xml", XmlWriteMode.DiffGram);
+			// Alerts forwarded before the change is returned leave it pending.
+			site.Raise("New", "CORP", "WEB03", "E: is full");
+			MomStore mom = site.ReadMom();
+			mom.Alerts.Find(a => a.AlertId.ToString() != (string)tickets.Rows[0]["SourceAlert"]).Waiting = "Updated";
+			site.WriteMom(mom);
+			connector.ForwardNewAlerts();
+			connector.ForwardUpdatedAlerts();
 			Site.Poll(connector);
 
-			MomAlert alert = site.ReadMom().Alerts[0];
+			MomAlert alert = site.ReadMom().Alerts.Find(a => a.AlertId.ToString() == (string)tickets.Rows[0]["SourceAlert"]);
 			Assert.Equal("alice", alert.OwnerName);
 			Assert.Equal(180, alert.ResolutionState);
 			Assert.Null(Tickets().GetChanges());
@@ -112,6 +121,7 @@ namespace Solvolia.Tests
 
 		[Theory]
 		[InlineData("4.1.0", "222")]
+		[InlineData("4.0.0", "222")]
 		[InlineData("5.0.0", "85")]
 		public void RegistrationIsRefusedForAnUnsupportedVersionOrAStateInUse(string version, string state)
 		{
@@ -119,10 +129,33 @@ namespace Solvolia.Tests
 			mom.Version = version;
 			site.WriteMom(mom);
 			site.Set("ResolutionState", state);
-			site.Start(out settings);
+			Connector connector = site.Start(out settings);
 
 			Assert.False(settings.IsRegistered);
 			Assert.Empty(site.ReadMom().Connectors);
+			connector.UninitializeConnector();
+			Assert.Equal("True", site.Get("LastStopPlanned"));
+		}
+
+		[Fact]
+		public void PollsDoNotOverlapAndAStopWaitsForTheRunningPoll()
+		{
+			Connector connector = Initialized();
+			for (int i = 0; i < 100; i++)
+			{
+				site.Raise("New", "CORP", "WEB01", "C: is full");
+			}
+			Thread poll = new Thread(() => Site.Poll(connector));
+			poll.Start();
+			Site.WaitFor(() => site.ReadMom().Alerts[0].AckId != Guid.Empty);
+			Site.Poll(connector);
+			connector.UninitializeConnector();
+
+			Assert.False(poll.IsAlive);
+			Site.WaitFor(() => site.Posted().Length >= 100);
+			Thread.Sleep(500);
+			Assert.Equal(100, site.Posted().Length);
+			Assert.Equal(100, Tickets().Rows.Count);
 		}
 
 		[Fact]

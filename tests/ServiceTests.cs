@@ -53,6 +53,17 @@ namespace Solvolia.Tests
 		}
 
 		[Fact]
+		public void ServiceDoesNotStartWithoutARegisteredConnector()
+		{
+			site.Set("ResolutionState", "85");
+			string lockFile = Path.Combine(site.Dir, "service.lock");
+			Run("mono-service", "-l:" + lockFile + " -d:" + site.Dir + " " + Path.Combine(site.Dir, "SwMomConnector.exe")).WaitForExit();
+
+			Site.WaitFor(() => File.Exists(Path.Combine(site.Dir, "TraceLog.txt")) && site.Trace().Contains("Error while starting: "));
+			Site.WaitFor(() => !File.Exists(lockFile));
+		}
+
+		[Fact]
 		public void InstallerRunsUnderInstallutil()
 		{
 			Process installutil = Run("mono", "/usr/lib/mono/4.5/installutil.exe SwMomConnector.exe");

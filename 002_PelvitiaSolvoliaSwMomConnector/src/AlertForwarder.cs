@@ -80,11 +80,11 @@ namespace Pelvitia.Solvolia.SwMomConnector
         // inside SendOpapost, so the ticket is still stored and the alert still acknowledged.
         SendOpapost( newAlert,isNewAlert );
         tickets.Rows.Add( newTicket );
+        // Only the new row is accepted, so ReturnUpdates does not report a freshly forwarded
+        // ticket back, and still finds a ticket changed in the ticket system.
+        newTicket.AcceptChanges();
       }
 
-      // Rows accepted here count as unchanged, so ReturnUpdates does not report freshly forwarded
-      // tickets back as ticket changes.
-      AcknowledgeChangesToForwardedAlerts( data );
       SaveDiffGram( data );
 
       // Acknowledging comes last, after the ticket file is saved. If the save throws, nothing is
@@ -179,6 +179,9 @@ namespace Pelvitia.Solvolia.SwMomConnector
             Trace.WriteLine( resources.GetString("InfoUpdatingTicket") + ticket["ID"] );
     
             ticketMapper.MakeTicketFromAlert( updatedAlert, ticket );
+            // The row now holds MOM's values, so only it is accepted; the other rows keep their
+            // pending ticket changes for ReturnUpdates.
+            ticket.AcceptChanges();
             Trace.Unindent();
 
             // 解決済みの場合解決済みのチケットを削除
@@ -188,8 +191,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
                 SendOpapost(updatedAlert, isNewAlert);
                     
                 Trace.WriteLine(resources.GetString("DeleteRow"));
-                // Delete only marks the row; AcceptChanges below removes it. Because of this, the
-                // enumeration over Rows is not broken while the loop is still running.
+                // Delete only marks the row; it is removed after the loop, so the enumeration over
+                // Rows is not broken while the loop is still running.
                 ticket.Delete();
                 Trace.Unindent();
                 // Break leaves the alert loop for this ticket. The ticket is resolved, so no later
@@ -202,7 +205,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
         }
       }
 
-      AcknowledgeChangesToForwardedAlerts( data );
+      foreach ( DataRow resolvedTicket in tickets.Select( "", "", DataViewRowState.Deleted ) )
+        resolvedTicket.AcceptChanges();
       SaveDiffGram( data );
 
       AcknowledgeAlerts( updatedAlerts );
@@ -405,14 +409,16 @@ namespace Pelvitia.Solvolia.SwMomConnector
                   + opapost.OpaHostflg;
 
       try {
-        // The process is started and not waited on. Its exit code is never checked, so only a
-        // failure to launch reaches the catch.
+        // The process is started and not waited on; only its handle is released. Its exit code is
+        // never checked, so only a failure to launch reaches the catch.
         ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo( opapost.OpaPath, sendString );
         //ウインドウを表示しないようにする
         psi.WindowStyle = ProcessWindowStyle.Hidden;
         
         //起動する
-        System.Diagnostics.Process p = System.Diagnostics.Process.Start( psi );
+        using ( System.Diagnostics.Process p = System.Diagnostics.Process.Start( psi ) )
+        {
+        }
       }
       catch ( Exception err ) {
         //Solvolia OpManager アラート転送プログラムの書き込みエラー%s

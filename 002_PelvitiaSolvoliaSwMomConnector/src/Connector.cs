@@ -145,6 +145,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
         // call, but writes only if something changed.
         settings.LastStopWasExpected = true;
       }
+      // A poll that is still running is waited for, so nothing is torn down under it.
+      lock ( mainTimer ) { }
 
       // 本体設定を保存する
       settings.Save();
@@ -163,26 +165,26 @@ namespace Pelvitia.Solvolia.SwMomConnector
         {
           connectorWebService.Initialize( new Guid( settings.McfRegistrationID ), changeFlags );
 
-          // The initialized flag is saved before the bookmark is set. If SetBookmark throws, the
-          // saved state says initialized while no bookmark is set.
+          // The bookmark is set before the initialized flag is saved. If SetBookmark throws, the
+          // connector stays uninitialized here, and the next call initializes it again.
+          connectorWebService.SetBookmark( new Guid( settings.McfRegistrationID ), changeFlags, DateTime.Now );
           settings.IsInitialized = true;
           settings.Save();
-          connectorWebService.SetBookmark( new Guid( settings.McfRegistrationID ), changeFlags, DateTime.Now );
         }
         catch ( SoapException err )
         {
           // 既に初期化されている場合
-          if ( err.Message.IndexOf( resources.GetString("ErrorAlreadyInitialized") ) > 0 )
+          if ( err.Message.IndexOf( resources.GetString("ErrorAlreadyInitialized") ) >= 0 )
           {
             // 再接続を初期化します。
             connectorWebService.Uninitialize( new Guid( settings.McfRegistrationID ) );
             connectorWebService.Initialize( new Guid( settings.McfRegistrationID ), changeFlags );
-            // On re-initialization the flag is set but not saved here; it is saved by a later Save
-            // call.
-            settings.IsInitialized = true;
+            // On re-initialization the flag is set, after the bookmark, but not saved here; it is
+            // saved by a later Save call.
             connectorWebService.SetBookmark( new Guid( settings.McfRegistrationID ), changeFlags, DateTime.Now );
+            settings.IsInitialized = true;
           }
-          else if ( err.Message.IndexOf( resources.GetString("ErrorForwardeeIDInvalid") ) > 0 )
+          else if ( err.Message.IndexOf( resources.GetString("ErrorForwardeeIDInvalid") ) >= 0 )
           {
             Trace.WriteLine( resources.GetString("ErrorInvalidIDInitializing") +  err.ToString() );
             throw;
@@ -347,6 +349,9 @@ throw;
     /// </summary>
     private void MainTimer_Elapsed( object sender, ElapsedEventArgs e )
     {
+      // A tick that comes while the last poll still runs is skipped, so polls never overlap.
+      if ( !System.Threading.Monitor.TryEnter( mainTimer ) )
+        return;
       try
       {
         // 次のログファイルへの記録
@@ -368,6 +373,10 @@ throw;
       catch ( Exception err )
       {
         Trace.WriteLine( resources.GetString("ErrorWhilePolling") + err.ToString() );
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit( mainTimer );
       }
     }
   }

@@ -330,9 +330,9 @@ namespace Pelvitia.Solvolia.SwMomConnector
         // レジストリに名前を保存する
         saveKey.SetValue( "Name", connectorInfo.ForwardeeName );
 
-        // An ID equal to the ErrorEmptyID resource text is stored as empty, so the next Load
-        // treats the connector as unregistered.
-        if ( resources.GetString("ErrorEmptyID") != registrationID )
+        // No ID yet, or an ID equal to the ErrorEmptyID resource text, is stored as empty, so the
+        // next Load treats the connector as unregistered.
+        if ( registrationID != null && resources.GetString("ErrorEmptyID") != registrationID )
         {
           // レジストリに ID を保存する
           saveKey.SetValue( "ID", registrationID );

@@ -99,7 +99,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
             }            
         }
 
-        // Throw an exception if neither the major nor the minor MCF version is the supported one
+        // Throw an exception if the major or the minor MCF version is not the supported one
         private void CheckMcfVersion()
         {
             GlobalConfig theConfig = mcfSvc.GetGlobalConfig();
@@ -114,7 +114,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
             string mcfRevision = arrVersion[2];
 
 
-            if (settings.SupportedMcfMajorVersion != mcfVerMaj && settings.SupportedMcfMinorVersion != mcfVerMinor)
+            if (settings.SupportedMcfMajorVersion != mcfVerMaj || settings.SupportedMcfMinorVersion != mcfVerMinor)
             {
                 // If we haven't tested with this version, it may not work!
                 throw new Exception(resources.GetString("ErrorMcfVersionNotSupported")+theConfig.Version);

@@ -49,6 +49,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			// NullReferenceException, which fails the constructor. For example, Directory "C:\X"
 			// gives "C:\X\MPWALKER.DM\mpopagt\bin\opapost2".
 			this.opaPath = rk2.GetValue("Directory").ToString() + "\\MPWALKER.DM\\mpopagt\\bin\\opapost2";
+			rk2.Close();
 		}
 
 		//get the path of the opapost2 command.

@@ -72,7 +72,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			// 
 			// SwMomConnectorSvc
 			// 
-			this.ServiceName = "SwMomConnectorSvc";
+			this.ServiceName = "Solvolia MOM Connector";
 			this.CanPauseAndContinue = true;
 		}
 
@@ -92,8 +92,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		}
 
     	/// <summary>
-    	/// Failures are only traced. OnStart then returns normally, so the service is reported as
-    	/// running even if the connector did not initialize.
+    	/// Failures are traced and thrown on, so the service does not start without a connector.
     	/// </summary>
     	protected override void OnStart(string[] args) 
 		{
@@ -107,6 +106,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			catch (Exception e) 
 			{
                 Trace.WriteLine(resources.GetString("errorWhileStarting")+e.Message);
+				throw;
 			}
 		}
 
@@ -114,8 +114,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		{
 			try 
 			{
-				// Uninitialize runs before monitoring stops, the reverse of OnStart. If it throws,
-				// StopMonitoring is skipped.
+				// UninitializeConnector stops monitoring first and waits for a running poll; then
+				// it uninitializes the connector.
 				demoConnector.UninitializeConnector();
 				demoConnector.StopMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcStopped"));

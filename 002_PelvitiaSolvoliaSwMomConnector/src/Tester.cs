@@ -201,8 +201,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		{
 			try
 			{
-				// Same order as the service's OnStop. If UninitializeConnector throws, monitoring
-				// keeps running and the buttons stay unchanged.
+				// Same order as the service's OnStop. UninitializeConnector stops monitoring first;
+				// if it throws, the buttons stay unchanged.
 				demoConnector.UninitializeConnector();
 				demoConnector.StopMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcStopped"));
