@@ -28,12 +28,21 @@ namespace Solvolia.Tests
 			return Process.Start(start);
 		}
 
+		/// <summary>
+		/// Starts the service under mono-service as the README does; returns its lock file.
+		/// </summary>
+		private string StartService()
+		{
+			string lockFile = Path.Combine(site.Dir, "service.lock");
+			Run("mono-service", "-l:" + lockFile + " -d:" + site.Dir + " " + Path.Combine(site.Dir, "SwMomConnector.exe")).WaitForExit();
+			return lockFile;
+		}
+
 		[Fact]
 		public void ServiceForwardsNewAlertsAndFollowsItsSignals()
 		{
 			MomAlert alert = site.Raise("New", "CORP", "WEB01", "C: is full");
-			string lockFile = Path.Combine(site.Dir, "service.lock");
-			Run("mono-service", "-l:" + lockFile + " -d:" + site.Dir + " " + Path.Combine(site.Dir, "SwMomConnector.exe")).WaitForExit();
+			string lockFile = StartService();
 
 			Site.WaitFor(() => site.Posted().Length == 1 && site.ReadMom().Alerts[0].Waiting == null);
 			Assert.Equal("0 WEB01 MOM AP:Solvolia MOM Connector: Error: : C: is full:  0xffff 2 0 0 0 7 0 0xff 0 0 0 0x0000 1 99" + alert.AlertId + " 0", site.Posted()[0]);
@@ -56,8 +65,7 @@ namespace Solvolia.Tests
 		public void ServiceDoesNotStartWithoutARegisteredConnector()
 		{
 			site.Set("ResolutionState", "85");
-			string lockFile = Path.Combine(site.Dir, "service.lock");
-			Run("mono-service", "-l:" + lockFile + " -d:" + site.Dir + " " + Path.Combine(site.Dir, "SwMomConnector.exe")).WaitForExit();
+			string lockFile = StartService();
 
 			Site.WaitFor(() => File.Exists(Path.Combine(site.Dir, "TraceLog.txt")) && site.Trace().Contains("Error while starting: "));
 			Site.WaitFor(() => !File.Exists(lockFile));
