@@ -12,9 +12,9 @@ namespace Pelvitia.Solvolia.SwMomConnector
 {
   public class AlertForwarder
   {
-    private const uint LOCALE_USER_DEFAULT = 1024;
-    private const uint LOCALE_SYSTEM_DEFAULT = 2048;
-    private const uint LOCALE_SENGCOUNTRY = 4098;
+    private const uint LOCALE_USER_DEFAULT = 0x00000400;
+    private const uint LOCALE_SYSTEM_DEFAULT = 0x00000800;
+    private const uint LOCALE_SENGCOUNTRY = 0x1002;
     private const int  LANG_JPN = 1;
     private const int  LANG_ENG = 2;
 
@@ -228,7 +228,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
       {
         Trace.WriteLine( "AlertId: " + alerts[i].AlertId.ToString() );
         Trace.WriteLine( "  AckId: " + alerts[i].AckId.ToString() );
-        if ( alerts[i].ComputerIdSpecified.Equals(true) )
+        if ( alerts[i].ComputerIdSpecified )
           Trace.WriteLine( "ComputerId: " + alerts[i].ComputerId.ToString() );
         // Text fields are concatenated as they are, so a null one is written as empty and the
         // batch still reaches AckData.
@@ -240,9 +240,9 @@ namespace Pelvitia.Solvolia.SwMomConnector
         Trace.WriteLine( "Name: " + alerts[i].Name );
         if ( alerts[i].OwnerName != null )
           Trace.WriteLine( "OwnerName: " + alerts[i].OwnerName.ToString() );
-        if ( alerts[i].RelatedIdSpecified.Equals(true) )
+        if ( alerts[i].RelatedIdSpecified )
           Trace.WriteLine( "RelatedId: " + alerts[i].RelatedId.ToString() );
-        if ( alerts[i].RepeatCountSpecified.Equals(true) )
+        if ( alerts[i].RepeatCountSpecified )
           Trace.WriteLine( "RepeatCount: " + alerts[i].RepeatCount.ToString() );
         Trace.WriteLine( "ResolutionState: " + alerts[i].ResolutionState.ToString() );
         if ( alerts[i].ResolvedBy != null )

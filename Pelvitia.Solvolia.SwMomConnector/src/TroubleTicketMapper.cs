@@ -21,13 +21,9 @@ namespace Pelvitia.Solvolia.SwMomConnector
 
 		public void MakeNewTicketFromAlert(Alert mcfAlert, DataRow newTicketRow) 
 		{	
-			System.Guid myGuid;
-
             // Each call makes a fresh Guid, so mapping the same alert twice gives two tickets with
             // different IDs. SourceAlert is what ties a ticket back to its alert.
-            myGuid = MakeTicketID();
-
-            newTicketRow["ID"] = myGuid;
+            newTicketRow["ID"] = MakeTicketID();
 			// Set the source alert to the MOM Alert InstanceId so our response
 			// can get this alert.
             newTicketRow["SourceAlert"] = mcfAlert.AlertId;
@@ -83,9 +79,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
             // DateTime, so its format varies with machine settings.
             newTicketRow["Opened"] = DateTime.Now.ToLongDateString()+" "+DateTime.Now.ToLongTimeString();
 
-			string newStatus   = "";
-			newStatus = GetStatusNameFromID(mcfAlert.ResolutionState);
-            newTicketRow["Status"] = newStatus;
+            newTicketRow["Status"] = GetStatusNameFromID(mcfAlert.ResolutionState);
 
 			// Leave the closed date blank.
             newTicketRow["Closed"] = "";
@@ -126,9 +120,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
                 ticketRow["AssignedTo"] = mcfAlert.OwnerName;
 			}
 
-			string newStatus   = "";
-			newStatus = GetStatusNameFromID(mcfAlert.ResolutionState);
-            ticketRow["Status"] = newStatus;
+            ticketRow["Status"] = GetStatusNameFromID(mcfAlert.ResolutionState);
 		}
 
 		/// <summary>
@@ -168,39 +160,39 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			string status = "New";			
 			switch (stateId)
 			{
-				case ((byte)0):
+				case 0:
 					{
 						// New
 						status = "New";
 						break;
 					}
-				case ((byte)85):
+				case 85:
 					{
 						// Acknowledged
 						status = "Acknowledged";
 						break;
 					}
-				case ((byte)170):
+				case 170:
 					{
 						status = "Level 1: Assigned to a help desk or local support";
 						break;
 					}
-				case ((byte)180):
+				case 180:
 					{
 						status = "Level 2: Assigned to a subject matter expert";
 						break;
 					}
-				case ((byte)190):
+				case 190:
 					{
 						status = "Level 3: Requires scheduled maintenance";
 						break;
 					}
-				case ((byte)200):
+				case 200:
 					{
 						status = "Level 4: Assigned to an external group or vendor";
 						break;
 					}
-				case ((byte)255):
+				case 255:
 					{
 						status = "Resolved";
 						break;
