@@ -42,20 +42,20 @@ namespace Pelvitia.Solvolia.CleanConnector
 		public CConnector()
 		{
 			//言語コード取得
-			int ret1 = GetLocaleInfo(LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, null, 0);
+			int size = GetLocaleInfo(LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, null, 0);
 			// GetLocaleInfo with a null buffer and zero length returns the buffer size needed. If
 			// this or the second call returns 0, English is used.
-			if ( ret1 > 0 )
+			if ( size > 0 )
 			{
 				// The buffer is sized from the first call, and the API writes the country name
 				// into it.
-				string str1 = new string(' ',ret1);
-				int ret2 = GetLocaleInfo(LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, str1, ret1);
-				if ( ret2 > 0 )
+				string country = new string(' ',size);
+				int length = GetLocaleInfo(LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, country, size);
+				if ( length > 0 )
 				{
 					// Only the English country name "Japan" selects Japanese. Every other country
 					// falls back to English.
-					if (str1.CompareTo("Japan") == 0)
+					if (country.CompareTo("Japan") == 0)
 					{
 						lang = LANG_JPN;
 					}

@@ -49,14 +49,14 @@ namespace Pelvitia.Solvolia.CleanConnector
 			cleaner = new CConnector();
 
 			//言語コード取得
-			int ret1 = GetLocaleInfo(LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, null, 0);
-			if ( ret1 > 0 )
+			int size = GetLocaleInfo(LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, null, 0);
+			if ( size > 0 )
 			{
-				string str1 = new string(' ',ret1);
-				int ret2 = GetLocaleInfo(LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, str1, ret1);
-				if ( ret2 > 0 )
+				string country = new string(' ',size);
+				int length = GetLocaleInfo(LOCALE_USER_DEFAULT, LOCALE_SENGCOUNTRY, country, size);
+				if ( length > 0 )
 				{
-					if (str1.CompareTo("Japan") == 0)
+					if (country.CompareTo("Japan") == 0)
 					{
 						lang = LANG_JPN;
 					}
@@ -94,7 +94,7 @@ namespace Pelvitia.Solvolia.CleanConnector
 
 			// The dialog is interactive only when started by the user and the connector is not yet
 			// cleaned. Otherwise the buttons are disabled and the form closes at once.
-			if( ((!nowUninstalling) && (!cleaner.Cleaned)) )
+			if( !nowUninstalling && !cleaner.Cleaned )
 			{
 				this.okButton.Enabled = true;
 				this.cancelButton.Enabled = true;

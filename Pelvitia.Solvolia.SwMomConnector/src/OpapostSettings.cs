@@ -40,16 +40,16 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			this.resources = new ResourceManager("Pelvitia.Solvolia.SwMomConnector.Messages", this.GetType().Assembly);
 
 			//opapost2コマンドのパスをレジストリから取得
-			Microsoft.Win32.RegistryKey rk1 = Microsoft.Win32.Registry.LocalMachine;
+			Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
 			// The '/' is not a separator in registry key names, so "MpWalker/DM" is a single key
 			// under Install. CreateSubKey opens the key for writing and creates it when it is
 			// absent.
-			Microsoft.Win32.RegistryKey rk2 = rk1.CreateSubKey("SOFTWARE\\Pelvitia\\Install\\MpWalker/DM");
+			Microsoft.Win32.RegistryKey installKey = localMachine.CreateSubKey("SOFTWARE\\Pelvitia\\Install\\MpWalker/DM");
 			// When Directory is missing, GetValue returns null and ToString throws
 			// NullReferenceException, which fails the constructor. For example, Directory "C:\X"
 			// gives "C:\X\MPWALKER.DM\mpopagt\bin\opapost2".
-			this.opaPath = rk2.GetValue("Directory").ToString() + "\\MPWALKER.DM\\mpopagt\\bin\\opapost2";
-			rk2.Close();
+			this.opaPath = installKey.GetValue("Directory").ToString() + "\\MPWALKER.DM\\mpopagt\\bin\\opapost2";
+			installKey.Close();
 		}
 
 		//get the path of the opapost2 command.

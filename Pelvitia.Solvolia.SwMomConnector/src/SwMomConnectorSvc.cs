@@ -17,7 +17,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 
         private ResourceManager resources;
 
-        private Connector demoConnector;
+        private Connector connector;
 
         private ConnectorSettings settings;
 
@@ -41,7 +41,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
             logmgr = new Logmgr(settings);
             logmgr.EnableLogging();
             Trace.WriteLine(resources.GetString("infoSvcStartedAt")+DateTime.Now.ToLongDateString()+" "+DateTime.Now.ToLongTimeString());
-			demoConnector = new Connector(settings, logmgr);
+			connector = new Connector(settings, logmgr);
 		}
 
 		// デストラクタでトレース停止（安全に停止させる為）
@@ -98,8 +98,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		{
 			try 
 			{
-				demoConnector.InitializeConnector();
-				demoConnector.StartMonitoring();
+				connector.InitializeConnector();
+				connector.StartMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcStarted"));
                 EventLog.WriteEntry("SwMomConnectorサービスが起動しました。", EventLogEntryType.Information);
 			}
@@ -116,8 +116,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			{
 				// UninitializeConnector stops monitoring first and waits for a running poll; then
 				// it uninitializes the connector.
-				demoConnector.UninitializeConnector();
-				demoConnector.StopMonitoring();
+				connector.UninitializeConnector();
+				connector.StopMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcStopped"));
 			}
 			catch (Exception e) 
@@ -132,7 +132,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			{
 				// Pause only stops monitoring. The connector stays initialized, so OnContinue
 				// restarts monitoring without initializing again.
-				demoConnector.StopMonitoring();
+				connector.StopMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcPaused"));
 			}
 			catch (Exception e) 
@@ -145,7 +145,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		{
 			try 
 			{
-				demoConnector.StartMonitoring();
+				connector.StartMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcResumed"));
 			}
 			catch (Exception e) 

@@ -19,7 +19,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		private System.IO.FileStream        logStream;
 		private System.Diagnostics.TextWriterTraceListener textListener;
 
-		private Connector demoConnector;
+		private Connector connector;
 
         private ConnectorSettings settings;
 
@@ -55,7 +55,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 
             Trace.WriteLine(resources.GetString("infoSvcStartedAt")+DateTime.Now.ToLongDateString()+" "+DateTime.Now.ToLongTimeString());
 
-			demoConnector = new Connector(settings, logmgr);
+			connector = new Connector(settings, logmgr);
 			
 			// Only Start is available until the connector has started.
 			startButton.Enabled    = true;
@@ -180,8 +180,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		{
 			try
 			{
-				demoConnector.InitializeConnector();
-				demoConnector.StartMonitoring();
+				connector.InitializeConnector();
+				connector.StartMonitoring();
 		        Trace.WriteLine(resources.GetString("infoSvcStarted"));
 
 				// Buttons change only after both calls succeed. On failure the old states remain,
@@ -203,8 +203,8 @@ namespace Pelvitia.Solvolia.SwMomConnector
 			{
 				// Same order as the service's OnStop. UninitializeConnector stops monitoring first;
 				// if it throws, the buttons stay unchanged.
-				demoConnector.UninitializeConnector();
-				demoConnector.StopMonitoring();
+				connector.UninitializeConnector();
+				connector.StopMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcStopped"));
 
                 startButton.Enabled    = true;
@@ -222,7 +222,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		{
 			try
 			{
-				demoConnector.StopMonitoring();
+				connector.StopMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcPaused"));
 
 				// While paused only Continue is enabled. Stop is unavailable until monitoring
@@ -242,7 +242,7 @@ namespace Pelvitia.Solvolia.SwMomConnector
 		{
 			try
 			{
-				demoConnector.StartMonitoring();
+				connector.StartMonitoring();
                 Trace.WriteLine(resources.GetString("infoSvcResumed"));
 
 				startButton.Enabled    = false;
